@@ -117,16 +117,18 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Tests
         }
 
         /// <summary>
-        /// The file is gone, and a second uninstall still succeeds.
+        /// The file is gone from the folder of its kind, and a second uninstall still succeeds.
         /// </summary>
-        [Fact]
-        public void UninstallServiceDescriptorRemovesFile()
+        [Theory]
+        [InlineData("uninstall-service-descriptor", "Shared/Skyline/ServiceDescriptors")]
+        [InlineData("uninstall-config-descriptor", "ProgramData/Skyline/Config")]
+        public void UninstallRemovesFile(string verb, string folder)
         {
-            string descriptor = _run.Write(Path.Combine(_run.ServiceDescriptors, "Example.json"), "{}");
+            string descriptor = _run.Write(Path.Combine(folder, "Example.json"), "{}");
 
-            Assert.Equal(0, _run.Run("uninstall-service-descriptor", "Example.json").ExitCode);
+            Assert.Equal(0, _run.Run(verb, "Example.json").ExitCode);
             Assert.False(File.Exists(descriptor));
-            Assert.Equal(0, _run.Run("uninstall-service-descriptor", "Example.json").ExitCode);
+            Assert.Equal(0, _run.Run(verb, "Example.json").ExitCode);
         }
 
         /// <summary>
@@ -164,19 +166,6 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Tests
             Assert.Equal(1, (int)ReadJson(installed)["Port"]);
 
             Assert.Contains("No account has the name nosuchuser", _run.Run("install-config-descriptor", source, "--grant-access", "nosuchuser").Error);
-        }
-
-        /// <summary>
-        /// The file is gone, and a second uninstall still succeeds.
-        /// </summary>
-        [Fact]
-        public void UninstallConfigDescriptorRemovesFile()
-        {
-            string descriptor = _run.Write(Path.Combine(_run.Config, "My.json"), "{}");
-
-            Assert.Equal(0, _run.Run("uninstall-config-descriptor", "My.json").ExitCode);
-            Assert.False(File.Exists(descriptor));
-            Assert.Equal(0, _run.Run("uninstall-config-descriptor", "My.json").ExitCode);
         }
 
         /// <summary>
