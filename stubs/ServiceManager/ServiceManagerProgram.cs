@@ -107,7 +107,7 @@ namespace NationalInstruments.Skyline.ServiceManager
                 switch (message.Type)
                 {
                     case nameof(SvcMgrGetServiceInfoSnapshotRequest):
-                        Send(sender, GenericMessage.Create(GenericMessage.ResponseKind, new SvcMgrGetServiceInfoSnapshotResponse { Services = _instances }, message.Id));
+                        Send(new[] { sender }, GenericMessage.Create(GenericMessage.ResponseKind, new SvcMgrGetServiceInfoSnapshotResponse { Services = _instances }, message.Id));
                         break;
                     case nameof(SvcMgrGetServiceGroupsRequest):
                         string serviceName = message.ToMessage<SvcMgrGetServiceGroupsRequest>().ServiceName;
@@ -118,7 +118,7 @@ namespace NationalInstruments.Skyline.ServiceManager
                             response.Error = new SkylineError(ErrorCode.Unknown, "Unknown service: " + serviceName);
                         }
 
-                        Send(sender, response);
+                        Send(new[] { sender }, response);
                         break;
                     case nameof(SvcMgrStartServicesBroadcast):
                         var start = message.ToMessage<SvcMgrStartServicesBroadcast>();
@@ -159,21 +159,22 @@ namespace NationalInstruments.Skyline.ServiceManager
                 ServiceGuid = instance.ServiceGuid,
                 ServiceState = state,
             };
-            foreach (StreamWriter connection in _connections)
-            {
-                Send(connection, GenericMessage.Create(GenericMessage.BroadcastKind, broadcast));
-            }
+            Send(_connections, GenericMessage.Create(GenericMessage.BroadcastKind, broadcast));
         }
 
-        private static void Send(StreamWriter connection, GenericMessage message)
+        private static void Send(IEnumerable<StreamWriter> connections, GenericMessage message)
         {
-            try
+            string line = JsonSerializer.Serialize(message);
+            foreach (StreamWriter connection in connections)
             {
-                connection.WriteLine(JsonSerializer.Serialize(message));
-            }
-            catch (IOException)
-            {
-                // A connection that closed meanwhile misses the message; its reader removes it.
+                try
+                {
+                    connection.WriteLine(line);
+                }
+                catch (IOException)
+                {
+                    // A connection that closed meanwhile misses the message; its reader removes it.
+                }
             }
         }
     }
