@@ -108,7 +108,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
         {
             try
             {
-                ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
+                using ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
                 ServiceControllerStatus status = serviceController.Status;
                 if (status == ServiceControllerStatus.Running)
                 {
@@ -128,9 +128,15 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 // catch below turns into the start-failed exit code.
                 serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
             }
-            catch (ArgumentException)
+            // The service control manager reports a missing service as 1060, the same code that
+            // this program exits with; any other failure of the start call is a failed start.
+            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
+            }
+            catch (InvalidOperationException)
+            {
+                throw new ConsoleException(LocalizedStrings.ServiceManagerStartFailed, ExitCodeServiceManagerStartFailed);
             }
             catch (System.ServiceProcess.TimeoutException)
             {
@@ -146,7 +152,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
         {
             try
             {
-                ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
+                using ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
                 ServiceControllerStatus status = serviceController.Status;
                 if (status == ServiceControllerStatus.Stopped)
                 {
@@ -166,7 +172,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 // catch below turns into the stop-failed exit code.
                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
             }
-            catch (ArgumentException)
+            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
             }
@@ -799,7 +805,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
         {
             try
             {
-                ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
+                using ServiceController serviceController = new ServiceController(ServiceManagerServiceName);
                 // Only Running counts. StartPending returns false, so StartService calls
                 // StartServiceManager, which then waits on the start already in progress.
                 if (serviceController.Status == ServiceControllerStatus.Running)
@@ -808,7 +814,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 }
                 return false;
             }
-            catch (ArgumentException)
+            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
             }

@@ -1,6 +1,7 @@
 // Stand-in for the Windows service control manager. A service is installed when the file
 // $NI_PATHS_ROOT/Services/<name> exists; its one line is the command that runs the service.
 // Beside it, <name>.pid holds the process id of the running service and <name>.log its output.
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -44,7 +45,7 @@ namespace System.ServiceProcess
     /// <summary>
     /// Controls one installed service.
     /// </summary>
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string _name;
 
@@ -60,14 +61,15 @@ namespace System.ServiceProcess
         /// <summary>
         /// Gets the state of the service: Running while the process that Start began lives.
         /// </summary>
-        /// <exception cref="ArgumentException">The service is not installed.</exception>
+        /// <exception cref="InvalidOperationException">The service is not installed: its inner
+        /// Win32Exception carries 1060, the service control manager's code for a missing service.</exception>
         public ServiceControllerStatus Status
         {
             get
             {
                 if (!File.Exists(CommandPath))
                 {
-                    throw new ArgumentException("The service " + _name + " is not installed.");
+                    throw new InvalidOperationException("The service " + _name + " is not installed.", new Win32Exception(1060));
                 }
 
                 return GetProcess() == null ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running;
@@ -123,6 +125,13 @@ namespace System.ServiceProcess
 
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Releases the controller; this stand-in holds no handle to the service control manager.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private Process GetProcess()
