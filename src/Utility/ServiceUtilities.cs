@@ -128,12 +128,11 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 // catch below turns into the start-failed exit code.
                 serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
             }
-            // The service control manager reports a missing service as 1060, the same code that
-            // this program exits with; any other failure of the start call is a failed start.
-            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
+            catch (InvalidOperationException ex) when (IsServiceNotInstalled(ex))
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
             }
+            // Any other failure of the start call is a failed start.
             catch (InvalidOperationException)
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerStartFailed, ExitCodeServiceManagerStartFailed);
@@ -172,7 +171,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 // catch below turns into the stop-failed exit code.
                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
             }
-            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
+            catch (InvalidOperationException ex) when (IsServiceNotInstalled(ex))
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
             }
@@ -814,10 +813,19 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Utility
                 }
                 return false;
             }
-            catch (InvalidOperationException ex) when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist)
+            catch (InvalidOperationException ex) when (IsServiceNotInstalled(ex))
             {
                 throw new ConsoleException(LocalizedStrings.ServiceManagerDoesNotExist, ExitCodeServiceManagerDoesNotExist);
             }
+        }
+
+        /// <summary>
+        /// The service control manager reports a service that is not installed as an
+        /// InvalidOperationException carrying 1060, the same code that this program exits with.
+        /// </summary>
+        private static bool IsServiceNotInstalled(InvalidOperationException ex)
+        {
+            return (ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == ExitCodeServiceManagerDoesNotExist;
         }
 
         /// <summary>
