@@ -77,20 +77,20 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd
                 Console.Error.WriteLine(ex.Message);
                 exitCode = 1;
             }
-            catch (ConsoleException ex2)
+            catch (ConsoleException ex)
             {
                 // A ConsoleException carries its own exit code, so the caller can tell failure
                 // kinds apart.
-                Console.Error.WriteLine(ex2.Message);
-                exitCode = ex2.ExitCode;
+                Console.Error.WriteLine(ex.Message);
+                exitCode = ex.ExitCode;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 // Any other exception prints the full text with its stack trace. Its HResult
                 // becomes the process exit code, which is usually a negative value such as
                 // 0x80131500.
-                Console.Error.WriteLine(ex3.ToString());
-                exitCode = ex3.HResult;
+                Console.Error.WriteLine(ex.ToString());
+                exitCode = ex.HResult;
             }
 
             // Environment.Exit is needed because Main returns void, and it is the only way the
