@@ -24,9 +24,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd
         /// The entry point for the MelbeZa.exe program.
         /// </summary>
         /// <param name="args">The command line arguments.</param>
-#pragma warning disable SA1401 // Fields should be private
         public static void Main(string[] args)
-#pragma warning restore SA1401 // Fields should be private
         {
             // Forcing the invariant culture keeps formatting and parsing of numbers, dates and
             // case-insensitive text the same on every machine, whatever the user's locale. Both
