@@ -16,6 +16,8 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Tests
 
         private const string NoneRunning = "No matching services are running.";
 
+        private const string NotFound = "No service or group of that name was found.\n";
+
         private readonly ProgramRun _run = new ProgramRun();
 
         private readonly string _serviceManager;
@@ -80,9 +82,9 @@ namespace NationalInstruments.Skyline.ServerConfiguratorCmd.Tests
         public void StartServiceRefusesUnknownAndMalformedNames()
         {
             var (exitCode, output, error) = _run.Run("start-service", "Nope");
-            Assert.Equal((1, string.Empty, "No service or group of that name was found.\n"), (exitCode, output, error));
-            Assert.Equal("No service or group of that name was found.\n", _run.Run("start-service", "Example.Nope").Error);
-            Assert.Equal("No service or group of that name was found.\n", _run.Run("start-service", "*.Nope").Error);
+            Assert.Equal((1, string.Empty, NotFound), (exitCode, output, error));
+            Assert.Equal(NotFound, _run.Run("start-service", "Example.Nope").Error);
+            Assert.Equal(NotFound, _run.Run("start-service", "*.Nope").Error);
             Assert.StartsWith("Invalid service or group name.", _run.Run("start-service", "a.b.c").Error);
         }
 
